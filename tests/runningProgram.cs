@@ -32,7 +32,6 @@ namespace DeepThought.Tests {
 			startInfo.RedirectStandardInput = true;
 			startInfo.RedirectStandardOutput = true;
 			process = Process.Start(startInfo);
-			process.OutputDataReceived += (sender, e) => {};
 			process.BeginOutputReadLine();
 		}
 
