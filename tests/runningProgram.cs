@@ -51,6 +51,14 @@ namespace DeepThought.Tests {
 		}
 
 		/// <summary>
+		/// The uplink's command port
+		/// </summary>
+		/// <returns>the port</returns>
+		public int getPort() {
+			return port;
+		}
+
+		/// <summary>
 		/// Type a line on the program's standard input
 		/// </summary>
 		/// <param name="line">the line</param>

@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DtUplink;
 using Xunit;
@@ -25,6 +29,15 @@ namespace DeepThought.Tests {
 		public void connect() {
 			Assert.True(uplink.isConnected());
 			Assert.True(uplink.isPollConnected());
+
+			// a command that arrives in two reads is still one command
+			using (TcpClient raw = new TcpClient("127.0.0.1", program.getPort())) {
+				StreamReader reader = new StreamReader(raw.GetStream());
+				raw.GetStream().Write(Encoding.ASCII.GetBytes("hel"));
+				Thread.Sleep(200);
+				raw.GetStream().Write(Encoding.ASCII.GetBytes("lo\n"));
+				Assert.Equal("world", reader.ReadLine());
+			}
 		}
 
 		[Fact]
@@ -57,10 +70,22 @@ namespace DeepThought.Tests {
 
 		[Fact]
 		public void changeValues() {
-			uplink.setTextValue("/config/speed", "slow");
+			CultureInfo before = CultureInfo.CurrentCulture;
+			CultureInfo commaDecimal = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+
+			uplink.setTextValue("/config/speed", "slow, then fast");
 			Assert.Equal("text", uplink.getValueType("/config/speed"));
-			Assert.Equal("slow", uplink.getValue("/config/speed"));
-			uplink.setNumberValue("/config/mode", 2.5);
+			Assert.Equal("slow, then fast", uplink.getValue("/config/speed"));
+			Assert.Throws<Exception>(() => uplink.setTextValue("/config/speed", "two\nlines"));
+			Assert.Equal("slow, then fast", uplink.getValue("/config/speed"));
+			// a client whose culture writes a decimal comma
+			commaDecimal.NumberFormat.NumberDecimalSeparator = ",";
+			CultureInfo.CurrentCulture = commaDecimal;
+			try {
+				uplink.setNumberValue("/config/mode", 2.5);
+			} finally {
+				CultureInfo.CurrentCulture = before;
+			}
 			Assert.Equal("number", uplink.getValueType("/config/mode"));
 			Assert.Equal("2.5", uplink.getValue("/config/mode"));
 			uplink.setBooleanValue("/config/speed", false);
@@ -72,11 +97,11 @@ namespace DeepThought.Tests {
 		public void addChild() {
 			List<string> names = new List<string>();
 
-			uplink.add("/config", "<Neuron name=\"motor\" rpm=\"1200\">\n<Neuron name=\"label\">left</Neuron>\n</Neuron>");
+			uplink.add("/config", "<Neuron name=\"motor\" rpm=\"1200\">\n<Neuron name=\"label\">left, front</Neuron>\n</Neuron>");
 			uplink.getChildNames("/config/motor", names);
 			Assert.Equal(new[] { "rpm", "label" }, names);
 			Assert.Equal("1200", uplink.getValue("/config/motor/rpm"));
-			Assert.Equal("left", uplink.getValue("/config/motor/label"));
+			Assert.Equal("left, front", uplink.getValue("/config/motor/label"));
 			Assert.Equal("/config/motor", uplink.getParent("/config/motor/label"));
 		}
 

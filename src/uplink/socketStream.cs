@@ -14,12 +14,14 @@ namespace DtUplink {
 			socket   = null;
 			messages = null;
 			clients  = null;
+			partial  = "";
 		}
 
 		private SocketStream(Socket socket) {
 			this.socket = socket;
 			messages = new List<string>();
 			clients  = null;
+			partial  = "";
 		}
 
 
@@ -57,7 +59,7 @@ namespace DtUplink {
 				return;
 			}
 
-			msg = "";
+			msg = partial;
 			while (socket.Poll(0, SelectMode.SelectRead)) {
 				received = new byte[32];
 				count = 0;
@@ -89,7 +91,8 @@ namespace DtUplink {
 					}
 				}
 			}
-			if (msg.Length > 0) { messages.Add(msg); }
+			// keep the start of a message whose end has not arrived yet
+			partial = msg;
 		}
 
 		/// <summary>
@@ -259,5 +262,6 @@ namespace DtUplink {
 		private List<string>   messages;
 		private List<Socket>   clients;
 		private Socket         socket;
+		private string         partial;
 	}
 }

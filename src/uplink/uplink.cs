@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Sockets;
 
 namespace DtUplink {
@@ -195,6 +196,11 @@ namespace DtUplink {
 		public void setTextValue(string absolutePath, string value) {
 			string reply = "";
 			
+			// a line break would end the command early
+			if (value.IndexOf('\n') >= 0) {
+				throw new Exception("A value can not hold a line break");
+			}
+
 			// this should stay in sync with the matching processing on the server
 			reply = socketStream.sendReceiveMessage("set_text_value,"+absolutePath+","+value, 3);
 			if (reply == "error") {
@@ -213,7 +219,7 @@ namespace DtUplink {
 			string reply = "";
 			
 			// this should stay in sync with the matching processing on the server
-			reply = socketStream.sendReceiveMessage("set_number_value,"+absolutePath+","+value, 3);
+			reply = socketStream.sendReceiveMessage("set_number_value,"+absolutePath+","+value.ToString(CultureInfo.InvariantCulture), 3);
 			if (reply == "error") {
 				throw new Exception("Failed to set value for \""+absolutePath+"\"");
 			}

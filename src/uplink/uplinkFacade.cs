@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using DeepThought;
 using System.Net.Sockets;
 
@@ -142,7 +143,7 @@ namespace DtUplink {
 				getValue(client, fields[1]);
 			}
 			else if (fields[0] == "set_text_value") {
-				setTextValue(client, fields[1], fields[2]);
+				setTextValue(client, fields[1], string.Join(",", fields, 2, fields.Length-2));
 			}
 			else if (fields[0] == "set_number_value") {
 				setNumberValue(client, fields[1], fields[2]);
@@ -151,7 +152,7 @@ namespace DtUplink {
 				setBooleanValue(client, fields[1], fields[2]);
 			}
 			else if (fields[0] == "add") {
-				addNewChild(client, fields[1], fields[2]);
+				addNewChild(client, fields[1], string.Join(",", fields, 2, fields.Length-2));
 			}
 			else if (fields[0] == "get_name") {
 				getName(client, fields[1]);
@@ -249,7 +250,7 @@ namespace DtUplink {
 			// find the neuron on the path requested
 			neuron = getNeuron(absolutePath);
 			// change its value
-			neuron.getValue().setNumber(Convert.ToDouble(newValue));
+			neuron.getValue().setNumber(Convert.ToDouble(newValue, CultureInfo.InvariantCulture));
 
 			client.sendMessage("done");
 		}
