@@ -223,7 +223,7 @@ namespace DtUplink {
 			if (socket == null) {
 				// ignore
 			} else {
-				int sent = socket.Send(Encoding.ASCII.GetBytes(message+"\n"));
+				socket.Send(Encoding.ASCII.GetBytes(message+"\n"));
 			}
 		}
 

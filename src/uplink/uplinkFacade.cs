@@ -72,7 +72,7 @@ namespace DtUplink {
 				while (clients[a].hasMessage()) {
 					try {
 						handleMessage(clients[a]);
-					} catch (Exception e) {
+					} catch (Exception) {
 						// if there was an exception, pass it to the client
 						clients[a].sendMessage("error");
 					}
