@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DeepThought.Tests {
 	/// <summary>
-	/// The jobs of the uplink, through the running program
+	/// The commands of the uplink, through the running program
 	/// </summary>
 	public class UplinkTests : IDisposable {
 
